@@ -17,6 +17,7 @@ namespace Library
 {
     public class TdsServer
     {
+        const string Start = @"^(?:\s*--[^\n]*)*\s*"; // leading comment lines, then the statement
         const RegexOptions IC = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         readonly TcpListener listener;
@@ -190,9 +191,9 @@ namespace Library
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
             long affected = -1;
             SqliteCommand c = new SqliteCommand(null, db);
-            Match f = Regex.Match(sql, @"^\s*CREATE\s+(?:OR\s+ALTER\s+)?FUNCTION\s+(\S+?)\s*\((.*?)\)\s*RETURNS\s+\S+\s+AS\s+BEGIN\s+RETURN\s+(.*?);?\s*END\W*$", IC);
-            Match p = Regex.Match(sql, @"^\s*CREATE\s+(?:OR\s+ALTER\s+)?PROC(?:EDURE)?\s+(\S+)(.*?)\bAS\b(.*)$", IC);
-            Match b = Regex.Match(sql, @"^\s*BACKUP\s+DATABASE\s+\S+\s+TO\s+DISK\s*=\s*N?'(.*)'\W*$", IC);
+            Match f = Regex.Match(sql, Start + @"CREATE\s+(?:OR\s+ALTER\s+)?FUNCTION\s+(\S+?)\s*\((.*?)\)\s*RETURNS\s+\S+\s+AS\s+BEGIN\s+RETURN\s+(.*?);?\s*END\W*$", IC);
+            Match p = Regex.Match(sql, Start + @"CREATE\s+(?:OR\s+ALTER\s+)?PROC(?:EDURE)?\s+(\S+)(.*?)\bAS\b(.*)$", IC);
+            Match b = Regex.Match(sql, Start + @"BACKUP\s+DATABASE\s+\S+\s+TO\s+DISK\s*=\s*N?'(.*)'\W*$", IC);
             if (f.Success || p.Success)
             {
                 c.CommandText = "INSERT OR REPLACE INTO sys_procs VALUES(@n, @a, @b, @f)";
