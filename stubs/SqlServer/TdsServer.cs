@@ -235,7 +235,7 @@ namespace Library
                 db.CreateFunction(f[0], (object[] a) =>
                 {
                     SqliteCommand c = new SqliteCommand("SELECT " + f[2], db);
-                    for (int i = 0; i < args.Length; i++) c.Parameters.AddWithValue(args[i], i < a.Length ? a[i] ?? DBNull.Value : DBNull.Value);
+                    for (int i = 0; i < args.Length; i++) c.Parameters.AddWithValue(args[i], a[i] ?? DBNull.Value);
                     return c.ExecuteScalar();
                 });
             }
