@@ -34,6 +34,7 @@ namespace Library
             try
             {
                 gr.Open();
+                gr.Close();
                 return true;
             }
             catch

@@ -383,7 +383,7 @@ namespace Library
             try
             {
                 conn.Open();
-                return cmd.ExecuteScalar().ToString();
+                return (cmd.ExecuteScalar() ?? "").ToString();
             }
             catch (Exception ex)
             { throw ex; }
@@ -508,7 +508,7 @@ namespace Library
             {
                 path = path + "\\" + nameFile;
                 string str = @"Backup Database " + DBName + " to disk=N'" + path.Replace("'", "''") + "'";
-                GetDataTable_SQL(str);
+                doSQL(str);
 
                 return true;
             }

@@ -36,9 +36,12 @@ namespace Library
         public void TestConnect_IsTrueWhileTheServerAnswersAndFalseWhenNothingListens()
         {
             Assert.True(AccessDB.TestConnect());
+            string sConn = AccessDB.sConn;
+            AccessDB.sConn = sConn + ";Max Pool Size=1;Connect Timeout=2";
+            try { Assert.True(AccessDB.TestConnect() && AccessDB.TestConnect()); }
+            finally { AccessDB.sConn = sConn; }
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            string sConn = AccessDB.sConn;
             AccessDB.sConn = "Data Source=127.0.0.1," + ((IPEndPoint)free.LocalEndpoint).Port + ";User ID=sa;Password=sa;Connect Timeout=2";
             free.Stop();
             try { Assert.False(AccessDB.TestConnect()); }
@@ -120,6 +123,7 @@ namespace Library
         public void GetValue_SQL_ReadsOneValueAndEmptyTextWhenNoRowComesBack()
         {
             Assert.Equal("e", DBcommon.GetValue_SQL("SELECT Name FROM Items WHERE Id = 5"));
+            Assert.Equal("", DBcommon.GetValue_SQL("SELECT Name FROM Items WHERE Id = 99"));
             Assert.Equal("b", DBcommon.GetValue_SQL("SELECT Name FROM Items WHERE Id = @id", new SqlParameter("@id", 2)));
             Assert.Equal("", DBcommon.GetValue_SQL("SELECT Name FROM Items WHERE Id = @id", new SqlParameter("@id", 99)));
         }
@@ -137,11 +141,12 @@ namespace Library
         }
 
         [Fact]
-        public void BackUpDB_WritesTheBackupFileIntoTheFolder()
+        public void BackUpDB_WritesTheBackupFileIntoTheFolderAndIsFalseWhenItFails()
         {
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             Assert.True(DBcommon.BackUpDB(folder, "backend", "backend.bak"));
             Assert.True(new FileInfo(Path.Combine(folder, "backend.bak")).Length > 0);
+            Assert.False(DBcommon.BackUpDB(Path.Combine(folder, "missing"), "backend", "backend.bak"));
         }
     }
 }
