@@ -28,13 +28,13 @@ namespace Library
         /*! kiểm trả kết nối tới máy chủ nay có đang hoạt động hay không. */
         public static bool TestConnect()
         {
-            SqlConnection gr = new AccessDB().get_Conn();
-            if (gr.State == System.Data.ConnectionState.Open)
-                gr.Close();
+            SqlConnection conn = new AccessDB().get_Conn();
+            if (conn.State == System.Data.ConnectionState.Open)
+                conn.Close();
             try
             {
-                gr.Open();
-                gr.Close();
+                conn.Open();
+                conn.Close();
                 return true;
             }
             catch
