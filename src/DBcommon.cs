@@ -153,8 +153,8 @@ namespace Library
             command.CommandType = CommandType.StoredProcedure;
             for (int i = 0; i < pr.Length; i++)
             {
-                command.Parameters.Add("@" + pr[i].Split(';')[0].ToString(), getTypeDB(byte.Parse(pr[i].Split(';')[1].ToString()))).Value =
-                    pr[i].Split(';')[2].ToString();
+                command.Parameters.Add("@" + pr[i].Split(';')[0], getTypeDB(byte.Parse(pr[i].Split(';')[1]))).Value =
+                    pr[i].Split(';')[2];
             }
 
             try
