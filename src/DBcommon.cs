@@ -191,11 +191,11 @@ namespace Library
             try
             {
                 SqlDataAdapter ad = new SqlDataAdapter(command);
-                DataSet tb = new DataSet();
+                DataSet dSet = new DataSet();
                 connect.Open();
 
-                ad.Fill(tb);
-                return tb;
+                ad.Fill(dSet);
+                return dSet;
             }
             catch (Exception e)
             {
@@ -356,9 +356,9 @@ namespace Library
             {
                 conn.Open();
 
-                DataSet table = new DataSet();
-                dapter.Fill(table);
-                return table;
+                DataSet dSet = new DataSet();
+                dapter.Fill(dSet);
+                return dSet;
             }
             catch { return null; }
             finally
